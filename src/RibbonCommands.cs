@@ -295,8 +295,7 @@ namespace WebView2AutoCADPlugin
 
             if (layoutCtrl == null)
             {
-                // This message points to OBW, while the layout palette is opened by SHOWLAYOUT.
-                CommonFuns.Instance.ShowMessage("\n请先打开户型数据加载器面板（命令：OBW）。");
+                CommonFuns.Instance.ShowMessage("\n请先打开户型数据加载器面板（命令：SHOWLAYOUT）。");
                 return;
             }
 
