@@ -148,4 +148,51 @@ namespace WebView2AutoCADPlugin
         /// </summary>
         public DragDropEffects Effect { get; set; }
     }
+
+    /// <summary>
+    /// 带图像的列表框：每项绘制为图像及其右侧的文本，双击项时触发 ItemDoubleClick
+    /// </summary>
+    public class ListBoxEx : ListBox
+    {
+        /// <summary>
+        /// 双击列表项
+        /// </summary>
+        public event EventHandler<ListItemEventArgs> ItemDoubleClick;
+
+        /// <summary>
+        /// 构造函数
+        /// </summary>
+        public ListBoxEx()
+        {
+            DrawMode = DrawMode.OwnerDrawFixed;
+            ItemHeight = 64;
+        }
+
+        protected override void OnDrawItem(DrawItemEventArgs e)
+        {
+            e.DrawBackground();
+            if (e.Index >= 0 && e.Index < Items.Count && Items[e.Index] is ListItem item)
+            {
+                Rectangle imageBounds = new Rectangle(e.Bounds.X + 4, e.Bounds.Y + 4, e.Bounds.Height - 8, e.Bounds.Height - 8);
+                if (item.Image != null)
+                {
+                    e.Graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                    e.Graphics.DrawImage(item.Image, imageBounds);
+                }
+                Rectangle textBounds = new Rectangle(imageBounds.Right + 8, e.Bounds.Y, e.Bounds.Width - imageBounds.Right - 8, e.Bounds.Height);
+                TextRenderer.DrawText(e.Graphics, item.Text, e.Font, textBounds, e.ForeColor, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+            }
+            e.DrawFocusRectangle();
+        }
+
+        protected override void OnMouseDoubleClick(MouseEventArgs e)
+        {
+            base.OnMouseDoubleClick(e);
+            int index = IndexFromPoint(e.Location);
+            if (index >= 0 && Items[index] is ListItem item)
+            {
+                ItemDoubleClick?.Invoke(this, new ListItemEventArgs { Item = item, Index = index });
+            }
+        }
+    }
 }
