@@ -57,6 +57,13 @@ namespace TestWebPlugin.Tests
         /// <summary>Opens the drawing as the active document.</summary>
         public static void Open(string path) => Capture(() => Host.Open(path));
 
+        /// <summary>The example drawing opened afresh, with every palette hidden.</summary>
+        public static void Fresh()
+        {
+            Open(PluginFixture.House);
+            PaletteManager.Instance.CloseAll();
+        }
+
         public static string Capture(Action action)
         {
             TextWriter console = Console.Out;

@@ -10,7 +10,7 @@ namespace TestWebPlugin.Tests
     [Collection("AutoCAD")]
     public class LayoutTests
     {
-        public LayoutTests() { Acad.Open(PluginFixture.House); }
+        public LayoutTests() { Acad.Fresh(); }
 
         private static AILayoutControl Layout => (AILayoutControl)PaletteManager.Instance.GetUserControl("LayoutPalette");
 

@@ -11,7 +11,7 @@ namespace TestWebPlugin.Tests
     [Collection("AutoCAD")]
     public class LibraryTests
     {
-        public LibraryTests() { Acad.Open(PluginFixture.House); }
+        public LibraryTests() { Acad.Fresh(); }
 
         [Fact]
         public void SavedBlockShowsUnderItsCategoryAndDoubleClickInsertsIt()
@@ -31,7 +31,6 @@ namespace TestWebPlugin.Tests
 
             Acad.Find<ComboBox>(library, "categoryComboBox").SelectedItem = "家具";
             Assert.Empty(blocks.Items);
-            Acad.Run("SHOWBLOCK");
         }
 
         [Fact]
@@ -44,7 +43,6 @@ namespace TestWebPlugin.Tests
             Host.Input("10,20");
             Acad.Capture(() => doors.Single(b => b.Text == "双开门").PerformClick());
             Assert.Contains("5: CIRCLE  Layer: 0  center (10,20,0)  radius 600", Acad.Run("LIST", "5"));
-            Acad.Run("SHOWDRAW");
         }
     }
 }

@@ -16,7 +16,7 @@ namespace TestWebPlugin.Tests
 
         public SaveBlockTests()
         {
-            Acad.Open(PluginFixture.House);
+            Acad.Fresh();
             File.Delete(Saved);
         }
 

@@ -14,7 +14,11 @@ namespace TestWebPlugin.Tests
     public class StartTests
     {
         private readonly PluginFixture fixture;
-        public StartTests(PluginFixture fixture) { this.fixture = fixture; }
+        public StartTests(PluginFixture fixture)
+        {
+            this.fixture = fixture;
+            Acad.Fresh();
+        }
 
         private static Form Palette(string name) => PaletteManager.Instance.GetUserControl(name).FindForm();
 
@@ -59,7 +63,6 @@ namespace TestWebPlugin.Tests
             ((ICommand)Activator.CreateInstance(handler)).Execute(command + " ");
             Assert.Contains("Command: " + command, Acad.Run());
             Assert.True(Palette(palette).Visible);
-            Acad.Run(command);
         }
 
         [Fact]
