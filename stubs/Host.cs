@@ -41,8 +41,6 @@ namespace Autodesk.AutoCAD
             }
             System.Windows.Forms.Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             System.Windows.Forms.Application.ThreadException += (sender, e) => Console.WriteLine("\n" + e.Exception);
-            Open(args.Length > 1 ? args[1] : null);
-            Load(args[0]);
             BlockingCollection<string> console = typed = new BlockingCollection<string>();
             echoTyped = Console.IsInputRedirected;
             new Thread(() =>
@@ -51,6 +49,8 @@ namespace Autodesk.AutoCAD
                 while ((line = Console.ReadLine()) != null) console.Add(line);
                 console.Add("QUIT");
             }) { IsBackground = true }.Start();
+            Open(args.Length > 1 ? args[1] : null);
+            Load(args[0]);
             Loop();
         }
 
@@ -127,6 +127,7 @@ namespace Autodesk.AutoCAD
                 return;
             }
             Guard(() => method.Invoke(method.IsStatic ? null : Instance(method.DeclaringType), null));
+            // The selection is dropped once a command ends.
             Core.Application.DocumentManager.MdiActiveDocument.Editor.SetImpliedSelection(new ObjectId[0]);
         }
 
