@@ -16,7 +16,7 @@ namespace WebView2AutoCADPlugin
         /// <summary>
         /// 插件 DLL 旁的 data 文件夹
         /// </summary>
-        private static string DataFolder => Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "data");
+        internal static string DataFolder => Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "data");
 
         /// <summary>
         /// 位图转换为 PNG 的 base64 编码

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 
 namespace WebView2AutoCADPlugin
@@ -18,7 +17,7 @@ namespace WebView2AutoCADPlugin
             Controls.Add(buttonPanel);
 
             List<string> drawings = new List<string>();
-            string dataDir = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "data");
+            string dataDir = BlockDataIO.DataFolder;
             if (Directory.Exists(dataDir))
             {
                 foreach (string dir in Directory.GetDirectories(dataDir))
