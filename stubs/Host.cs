@@ -40,6 +40,9 @@ namespace Autodesk.AutoCAD
                 return;
             }
             System.Windows.Forms.Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+            // AutoCAD's UI thread owns the Windows Forms context before a plug-in loads, so that
+            // continuations posted to it come back to this thread, not to a plug-in's worker thread.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             System.Windows.Forms.Application.ThreadException += (sender, e) => Console.WriteLine("\n" + e.Exception);
             BlockingCollection<string> console = typed = new BlockingCollection<string>();
             echoTyped = Console.IsInputRedirected;
