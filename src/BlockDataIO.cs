@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json;
 
@@ -16,7 +17,16 @@ namespace WebView2AutoCADPlugin
         /// <summary>
         /// 插件 DLL 旁的 data 文件夹
         /// </summary>
-        internal static string DataFolder => Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "data");
+        private static string DataFolder => Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "data");
+
+        /// <summary>
+        /// data 下名称以指定后缀结尾（不区分大小写）的文件夹
+        /// </summary>
+        internal static IEnumerable<string> DataFolders(string suffix)
+        {
+            if (!Directory.Exists(DataFolder)) return Enumerable.Empty<string>();
+            return Directory.GetDirectories(DataFolder).Where(dir => dir.EndsWith(suffix, StringComparison.OrdinalIgnoreCase));
+        }
 
         /// <summary>
         /// 位图转换为 PNG 的 base64 编码
@@ -61,10 +71,8 @@ namespace WebView2AutoCADPlugin
         public static List<BlockData> LoadBlocks()
         {
             List<BlockData> blocks = new List<BlockData>();
-            if (!Directory.Exists(DataFolder)) return blocks;
-            foreach (string dir in Directory.GetDirectories(DataFolder))
+            foreach (string dir in DataFolders("block"))
             {
-                if (!dir.EndsWith("block", StringComparison.OrdinalIgnoreCase)) continue;
                 foreach (string file in Directory.GetFiles(dir, "*.json"))
                 {
                     BlockData block = JsonConvert.DeserializeObject<BlockData>(File.ReadAllText(file));

@@ -39,6 +39,14 @@ namespace WebView2AutoCADPlugin
             Categories = XDocument.Load(path).Root.Elements("Category").Select(FromElement).ToList();
         }
 
+        /// <summary>
+        /// 指定分类的子分类名称；分类不存在时为空
+        /// </summary>
+        public static string[] ChildNames(string name)
+        {
+            return Categories.FirstOrDefault(c => c.Name == name)?.Children.Select(c => c.Name).ToArray() ?? new string[0];
+        }
+
         private static Category FromElement(XElement element)
         {
             return new Category

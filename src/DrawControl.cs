@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace WebView2AutoCADPlugin
@@ -16,16 +17,7 @@ namespace WebView2AutoCADPlugin
         {
             Controls.Add(buttonPanel);
 
-            List<string> drawings = new List<string>();
-            string dataDir = BlockDataIO.DataFolder;
-            if (Directory.Exists(dataDir))
-            {
-                foreach (string dir in Directory.GetDirectories(dataDir))
-                {
-                    if (dir.EndsWith("Door", StringComparison.OrdinalIgnoreCase))
-                        drawings.AddRange(Directory.GetFiles(dir, "*.dwg"));
-                }
-            }
+            List<string> drawings = BlockDataIO.DataFolders("Door").SelectMany(dir => Directory.GetFiles(dir, "*.dwg")).ToList();
 
             if (drawings.Count == 0)
             {

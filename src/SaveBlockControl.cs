@@ -58,9 +58,7 @@ namespace WebView2AutoCADPlugin
         private void FillChildren()
         {
             childComboBox.Items.Clear();
-            Category category = Category.Categories.FirstOrDefault(c => c.Name == (string)categoryComboBox.SelectedItem);
-            if (category != null)
-                childComboBox.Items.AddRange(category.Children.Select(c => c.Name).ToArray());
+            childComboBox.Items.AddRange(Category.ChildNames((string)categoryComboBox.SelectedItem));
             SelectItem(childComboBox, null);
         }
 
