@@ -43,7 +43,6 @@ namespace WebView2AutoCADPlugin
                     maxX = Math.Max(maxX, ext.MaxPoint.X);
                     maxY = Math.Max(maxY, ext.MaxPoint.Y);
                 }
-                tr.Commit();
                 if (entities.Count == 0) return bitmap;
 
                 // 按较长边缩放到图片内，Y 轴向上
@@ -65,6 +64,8 @@ namespace WebView2AutoCADPlugin
                         }
                     }
                 }
+                // 图元读完后再提交，提交会关闭它们
+                tr.Commit();
             }
             return bitmap;
         }

@@ -118,7 +118,7 @@ namespace WebView2AutoCADPlugin
 
             try
             {
-                List<BlockReference> blockList = new List<BlockReference>();
+                List<ObjectId> blockList = new List<ObjectId>();
 
                 // A selection made before the command started is used first. The prompt below
                 // appears only when that selection holds no block references.
@@ -141,13 +141,12 @@ namespace WebView2AutoCADPlugin
                                 BlockReference br = tempEnt as BlockReference;
                                 if (br != null)
                                 {
-                                    blockList.Add(br);
+                                    blockList.Add(br.ObjectId);
                                     ed.WriteMessage("\n找到块: " + br.Name);
                                 }
                             }
                         }
-                        // The BlockReference objects outlive this transaction. Later code reads
-                        // only their ObjectId, Name and BlockTableRecord from them.
+                        // Only the ids outlive this transaction; each block is opened again below.
                         tr.Commit();
                     }
                     ed.WriteMessage($"\n共选中 {impliedSS.Count} 个图元");
@@ -194,7 +193,7 @@ namespace WebView2AutoCADPlugin
                             BlockReference br = trs.GetObject(selObj.ObjectId, OpenMode.ForRead) as Entity as BlockReference;
                             if (br != null)
                             {
-                                blockList.Add(br);
+                                blockList.Add(br.ObjectId);
                             }
                             else
                             {
@@ -216,9 +215,10 @@ namespace WebView2AutoCADPlugin
 
                 // Each block is exported, previewed and shown in its own modal dialog in turn. The
                 // next block starts only after the previous dialog closes.
-                foreach (BlockReference br in blockList)
+                foreach (ObjectId blockId in blockList)
+                using (Transaction trb = db.TransactionManager.StartTransaction())
                 {
-                    ObjectId blockId = br.ObjectId;
+                    BlockReference br = trb.GetObject(blockId, OpenMode.ForRead) as BlockReference;
                     string blockName = br.Name;
 
                     string tempFile = CommonFuns.Instance.GenerateTempFilePath(".dwg");
@@ -233,6 +233,7 @@ namespace WebView2AutoCADPlugin
                     {
                         Bitmap blockPng = ExportImgFromBlock.ExtractBlockDrawing(blockId);
                         string base64Png = BlockDataIO.ConvertBitmapToBase64(blockPng);
+                        blockPng.Dispose();
 
                         BlockData block = new BlockData
                         {
@@ -277,6 +278,7 @@ namespace WebView2AutoCADPlugin
                     {
                         CommonFuns.Instance.ShowMessage("\n✗ 保存失败，请检查图形或减少选择数量");
                     }
+                    trb.Commit();
                 }
             }
             catch (System.Exception ex)

@@ -59,6 +59,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId ObjectId { get; internal set; }
         internal Database Database { get; set; }
         public bool IsErased { get; internal set; }
+        /// <summary>The transaction that opened the object first; once it ends, the object is closed.</summary>
+        internal Transaction OpenedBy { get; set; }
+
+        internal void AssertOpen()
+        {
+            if (OpenedBy != null && OpenedBy.Ended) throw new InvalidOperationException("eNotOpenForRead");
+        }
+
         /// <summary>Objects are always open for write here.</summary>
         public void UpgradeOpen() { }
         public void Dispose() { }
@@ -124,6 +132,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             Entity copy = (Entity)MemberwiseClone();
             copy.ObjectId = default(ObjectId);
+            copy.OpenedBy = null;
             return copy;
         }
 
@@ -161,16 +170,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => $"CIRCLE  Layer: {Layer}  center {Center}  radius {Radius}";
     }
 
+    /// <summary>Its name and block can be read only while the transaction that opened it runs.</summary>
     public class BlockReference : Entity
     {
-        public BlockReference(Point3d position, ObjectId blockTableRecord) { Position = position; BlockTableRecord = blockTableRecord; }
+        private ObjectId block;
+        public BlockReference(Point3d position, ObjectId blockTableRecord) { Position = position; block = blockTableRecord; }
         public Point3d Position { get; set; }
-        public ObjectId BlockTableRecord { get; internal set; }
-        internal Block Definition => (Block)BlockTableRecord.Target;
-        public string Name => Definition.Name;
+        public ObjectId BlockTableRecord { get { AssertOpen(); return block; } internal set => block = value; }
+        internal Block Definition => (Block)block.Target;
+        public string Name { get { AssertOpen(); return Definition.Name; } }
         internal override string DxfName => "INSERT";
         public override void TransformBy(Matrix3d transform) => Position = Position.TransformBy(transform);
-        public override string ToString() => $"INSERT  Layer: {Layer}  block {Name}  at {Position}";
+        public override string ToString() => $"INSERT  Layer: {Layer}  block {Definition.Name}  at {Position}";
 
         public override Extents3d? Bounds
         {
@@ -186,22 +197,26 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    /// <summary>Changes take effect at once in the stand-in: Commit ends the transaction and nothing is rolled back.</summary>
+    /// <summary>Changes take effect at once in the stand-in and nothing is rolled back; Commit or Dispose
+    /// ends the transaction and closes the objects that it opened first.</summary>
     public class Transaction : IDisposable
     {
+        internal bool Ended { get; private set; }
+
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
 
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
         {
             if (id.IsNull) throw new ArgumentException("eNullObjectId");
             if (id.IsErased && !openErased) throw new InvalidOperationException("eWasErased");
+            if (id.Target.OpenedBy == null || id.Target.OpenedBy.Ended) id.Target.OpenedBy = this;
             return id.Target;
         }
 
         /// <summary>A record joins its database when it is added to a table, so there is nothing left to do.</summary>
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }
-        public void Commit() { }
-        public void Dispose() { }
+        public void Commit() => Ended = true;
+        public void Dispose() => Ended = true;
     }
 
     public class TransactionManager

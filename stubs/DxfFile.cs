@@ -27,7 +27,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     Pair(8, entity.Layer);
                     if (entity is Line line) { Point(10, line.StartPoint); Point(11, line.EndPoint); }
                     if (entity is Circle circle) { Point(10, circle.Center); Pair(40, circle.Radius); }
-                    if (entity is BlockReference reference) { Pair(2, reference.Name); Point(10, reference.Position); }
+                    if (entity is BlockReference reference) { Pair(2, reference.Definition.Name); Point(10, reference.Position); }
                 }
             }
 
