@@ -360,14 +360,15 @@ namespace WebView2AutoCADPlugin
                 await System.Threading.Tasks.Task.Delay(200);
                 // The replies go in the order PASTECLIP asks for them: insertion point, X scale, Y
                 // scale, rotation. If they are reordered, the scale and angle are applied to the
-                // wrong prompts.
-                doc.SendStringToExecute($"{insertionPoint.X},{insertionPoint.Y}\n", false, false, true);
+                // wrong prompts. The invariant culture keeps the decimal point as "." whatever the
+                // machine locale is.
+                doc.SendStringToExecute(FormattableString.Invariant($"{insertionPoint.X},{insertionPoint.Y}\n"), false, false, true);
                 await System.Threading.Tasks.Task.Delay(50);
-                doc.SendStringToExecute($"{scaleX}\n", false, false, true);
+                doc.SendStringToExecute(FormattableString.Invariant($"{scaleX}\n"), false, false, true);
                 await System.Threading.Tasks.Task.Delay(50);
-                doc.SendStringToExecute($"{scaleY}\n", false, false, true);
+                doc.SendStringToExecute(FormattableString.Invariant($"{scaleY}\n"), false, false, true);
                 await System.Threading.Tasks.Task.Delay(50);
-                doc.SendStringToExecute($"{angle}\n", false, false, true);
+                doc.SendStringToExecute(FormattableString.Invariant($"{angle}\n"), false, false, true);
             }
             catch (System.Exception ex)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -111,12 +112,20 @@ namespace TestWebPlugin.Tests
         }
 
         [Fact]
-        public void TestPasteQueuesPasteClipWithThePointScalesAndAngle()
+        public void TestPasteQueuesPasteClipWithThePointScalesAndAngleInAnyLocale()
         {
-            string output = Acad.Run("TestPaste", "5,7");
-            Thread.Sleep(1000);
-            output += Acad.Run();
-            Assert.Matches("(?s)Command: _.PASTECLIP.*Command: 5,7.*Command: 0.001.*Command: 0.001.*Command: 0\n", output.Replace("\r", ""));
+            // A machine whose locale writes a decimal comma.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            string output;
+            try
+            {
+                output = Acad.Run("TestPaste", "5.5,7");
+                Thread.Sleep(1000);
+                output += Acad.Run();
+            }
+            finally { CultureInfo.CurrentCulture = culture; CultureInfo.DefaultThreadCurrentCulture = null; }
+            Assert.Matches("(?s)Command: _.PASTECLIP.*Command: 5\\.5,7\n.*Command: 0\\.001\n.*Command: 0\\.001\n.*Command: 0\n", output.Replace("\r", ""));
         }
     }
 }
