@@ -72,8 +72,8 @@ namespace WebView2AutoCADPlugin
                 foreach (var dir in blockDirs)
                 {
                     // Each SetACADPath call queues a LISP expression on the active document, and
-                    // the short sleep spaces the queued strings apart. With no open document the
-                    // call dereferences null.
+                    // the short sleep spaces the queued strings apart. With no open document
+                    // nothing is queued.
                     this.SetACADPath(dir);
                     Thread.Sleep(200);
                 }
@@ -392,6 +392,7 @@ namespace WebView2AutoCADPlugin
             // 将目录追加到ACAD支持路径
             // 替换反斜杠为正斜杠（AutoCAD对正斜杠兼容性更好）
             Document doc = Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) return;
             var safeDir = dir.Replace("\\", "/");
             // The directory is appended to the ACAD environment value with a leading ";". Each
             // startup appends again, so the same folder can appear more than once.

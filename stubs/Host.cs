@@ -66,6 +66,9 @@ namespace Autodesk.AutoCAD
             Print(database.ModelSpace.Entities);
         }
 
+        /// <summary>Closes the active document: none is open then, as at AutoCAD's start page.</summary>
+        public static void Close() => Core.Application.DocumentManager.MdiActiveDocument = null;
+
         /// <summary>Loads the plug-in, registers its commands and initializes its extension applications.</summary>
         public static void Load(string path)
         {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using System.Windows.Input;
+using Autodesk.AutoCAD;
 using Autodesk.Windows;
 using WebView2AutoCADPlugin;
 using Xunit;
@@ -36,6 +37,13 @@ namespace TestWebPlugin.Tests
             Assert.Matches("Command: \\(setenv \"ACAD\" \\(strcat \\(getenv \"ACAD\"\\) \";[^\"]*/data/Door\"\\)\\)", fixture.Startup);
             // Idle built the ribbon's tab; its WPF buttons cannot be made under Mono.
             Assert.Contains(ComponentManager.Ribbon.Tabs, t => t.Title == "默认");
+        }
+
+        [Fact]
+        public void LoadingWithNoDrawingOpenFinishes()
+        {
+            Host.Close();
+            Assert.Null(Record.Exception(() => Acad.Capture(new ShowControlsCommands().Initialize)));
         }
 
         [Theory]
