@@ -89,19 +89,15 @@ namespace WebView2AutoCADPlugin
         }
 
         /// <summary>
-        /// Fire-and-forget: the task is not awaited, so the catch here only sees failures in
-        /// scheduling, and any error inside InitializeWebView2Async is reported by that method
-        /// itself.
+        /// Fire-and-forget: the task is not awaited. It starts here on the AutoCAD UI thread, and
+        /// any error inside InitializeWebView2Async is reported by that method itself.
         /// </summary>
         private void InitializeWeb()
         {
             // 使用异步初始化
             try
             {
-                Task.Run(async () =>
-                {
-                    await InitializeWebView2Async();
-                });
+                _ = InitializeWebView2Async();
             }
             catch (Exception ex)
             {
@@ -224,8 +220,8 @@ namespace WebView2AutoCADPlugin
         }
 
         /// <summary>
-        /// This runs on a thread-pool thread through Task.Run, not on the AutoCAD UI thread, so the
-        /// WebView2 control and its environment are created off the UI thread.
+        /// This runs on the AutoCAD UI thread, which the WinForms WebView2 control needs; its awaits
+        /// come back to that thread.
         /// </summary>
         private async Task InitializeWebView2Async()
         {
