@@ -356,12 +356,7 @@ namespace WebView2AutoCADPlugin
                 fixedPath = fixedPath.Replace("\\", "/");
             }
 
-            // 3. 含空格时，用双引号包裹（避免路径被截断）
-            if (fixedPath.Contains(" "))
-            {
-                // LISP 字符串需用 \" 转义（因为字符串本身在 C# 中，双引号需要转义）
-                fixedPath = $"\\\"{fixedPath}\\\"";
-            }
+            // 3. 含空格时无需再加引号：调用方已把路径放在 LISP 字符串的双引号内，空格不会截断路径
 
             return fixedPath;
         }
