@@ -43,6 +43,7 @@ namespace WebView2AutoCADPlugin
                         // Example: 120 valid ids with size 50 give ceiling(2.4) = 3 batches of 50,
                         // 50 and 20.
                         int totalBatches = (int)Math.Ceiling((double)validIds.Count / batchSize);
+                        bool anyCloned = false;
 
                         for (int i = 0; i < totalBatches; i++)
                         {
@@ -69,6 +70,7 @@ namespace WebView2AutoCADPlugin
                                     DuplicateRecordCloning.Ignore,
                                     false
                                 );
+                                anyCloned = true;
                             }
                             catch
                             {
@@ -76,8 +78,8 @@ namespace WebView2AutoCADPlugin
                             }
                         }
 
-                        // Commit is reached even when every batch failed, so an empty drawing can
-                        // still be saved and reported as success.
+                        // When every batch failed, no empty drawing is saved.
+                        if (!anyCloned) return false;
                         tr.Commit();
                     }
 
