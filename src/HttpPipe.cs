@@ -125,10 +125,10 @@ namespace WebView2AutoCADPlugin
                     if (Method == HttpMethod.Post || Method == HttpMethod.Put)
                     {
                         string jsonBody = JsonConvert.SerializeObject(Body);
-                        // This content type comes from StringContent, not from the ContentType
-                        // property, so POST and PUT bodies are always sent as application/json in
-                        // UTF-8.
+                        // The body is JSON in UTF-8; its Content-Type header is the ContentType
+                        // property, which the request headers above do not take.
                         request.Content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
+                        request.Content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(ContentType);
                     }
                 }
 
