@@ -41,6 +41,8 @@ namespace WebView2AutoCADPlugin
         // 在Idle事件中安全初始化Ribbon（UI已就绪）
         private void OnIdleInitializeRibbon(object sender, EventArgs e)
         {
+            // 功能区尚未创建时，等下一次 Idle 再试
+            if (ComponentManager.Ribbon == null) return;
             // 解绑事件，确保仅执行一次
             Application.Idle -= OnIdleInitializeRibbon;
 
