@@ -31,7 +31,7 @@ namespace WebView2AutoCADPlugin
         /// <summary>
         /// 显示或隐藏面板集
         /// </summary>
-        public void TogglePaletteSet1(string name)
+        public void TogglePaletteSet(string name)
         {
             PaletteSet paletteSet = Find(name);
             if (paletteSet != null)
@@ -41,7 +41,7 @@ namespace WebView2AutoCADPlugin
         /// <summary>
         /// 显示或隐藏面板集，显示时设为指定宽度
         /// </summary>
-        public void TogglePaletteSet2(string name, int width)
+        public void TogglePaletteSet(string name, int width)
         {
             PaletteSet paletteSet = Find(name);
             if (paletteSet == null) return;

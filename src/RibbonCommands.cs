@@ -24,7 +24,7 @@ namespace WebView2AutoCADPlugin
         {
             // Calling this a second time hides the palette again. The same pattern is used by the
             // other show commands.
-            PaletteManager.Instance.TogglePaletteSet1("LayoutPalette");
+            PaletteManager.Instance.TogglePaletteSet("LayoutPalette");
         }
 
         [CommandMethod("SHOWBLOCK")]
@@ -32,25 +32,25 @@ namespace WebView2AutoCADPlugin
         {
             // The number passed here is handed to the palette manager along with the name.
             // DrawPalette passes 275 instead.
-            PaletteManager.Instance.TogglePaletteSet2("BlockPalette", 550);
+            PaletteManager.Instance.TogglePaletteSet("BlockPalette", 550);
         }
 
         [CommandMethod("SHOWLIANGFANG")]
         public void ShowLiangFang()
         {
-            PaletteManager.Instance.TogglePaletteSet1("LiangFangPalette");
+            PaletteManager.Instance.TogglePaletteSet("LiangFangPalette");
         }
 
         [CommandMethod("SHOWDRAW")]
         public void ShowDraw()
         {
-            PaletteManager.Instance.TogglePaletteSet2("DrawPalette", 275);
+            PaletteManager.Instance.TogglePaletteSet("DrawPalette", 275);
         }
 
         [CommandMethod("SHOWPICTURE")]
         public void ShowPicture()
         {
-            PaletteManager.Instance.TogglePaletteSet1("PicturePalette");
+            PaletteManager.Instance.TogglePaletteSet("PicturePalette");
         }
 
         /// <summary>

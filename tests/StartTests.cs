@@ -107,8 +107,8 @@ namespace TestWebPlugin.Tests
         {
             string output = Acad.Capture(() =>
             {
-                PaletteManager.Instance.TogglePaletteSet1("NoSuchPalette");
-                PaletteManager.Instance.TogglePaletteSet2("NoSuchPalette", 300);
+                PaletteManager.Instance.TogglePaletteSet("NoSuchPalette");
+                PaletteManager.Instance.TogglePaletteSet("NoSuchPalette", 300);
                 Category.LoadFromXml("/no/such/BlockType.xml");
             });
             int categories = Category.Categories.Count;
