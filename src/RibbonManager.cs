@@ -67,30 +67,30 @@ namespace WebView2AutoCADPlugin
                 RibbonPanelSource firstPanelSource = new RibbonPanelSource();
                 firstPanelSource.Title = "Ai 快设计";
 
-                RibbonButton ShowBlockButton2 = CreateButton2("图块库", "SHOWBLOCK", Resources.icon_tukuaiku, new ShowBlockHandler(), RibbonItemSize.Large);
-                firstPanelSource.Items.Add(ShowBlockButton2);
+                RibbonButton showBlockButton = CreateButton("图块库", "SHOWBLOCK", Resources.icon_tukuaiku, new ShowBlockHandler(), RibbonItemSize.Large);
+                firstPanelSource.Items.Add(showBlockButton);
 
-                RibbonButton ShowDrawButton2 = CreateButton2("户型绘制", "SHOWDRAW", Resources.icon_huxinghzhi, new ShowDrawHandler(), RibbonItemSize.Large);
-                firstPanelSource.Items.Add(ShowDrawButton2);
+                RibbonButton showDrawButton = CreateButton("户型绘制", "SHOWDRAW", Resources.icon_huxinghzhi, new ShowDrawHandler(), RibbonItemSize.Large);
+                firstPanelSource.Items.Add(showDrawButton);
 
-                RibbonButton ShowLayoutButton2 = CreateButton2("平面布局", "SHOWLAYOUT", Resources.icon_pmbuju, new ShowLayoutHandler(), RibbonItemSize.Large);
-                firstPanelSource.Items.Add(ShowLayoutButton2);
+                RibbonButton showLayoutButton = CreateButton("平面布局", "SHOWLAYOUT", Resources.icon_pmbuju, new ShowLayoutHandler(), RibbonItemSize.Large);
+                firstPanelSource.Items.Add(showLayoutButton);
 
-                RibbonButton ShowLianFangButton = CreateButton2("AI量房", "SHOWLIANGFANG", Resources.icon_ailhouse, new ShowLiangFangHandler(), RibbonItemSize.Large);
-                firstPanelSource.Items.Add(ShowLianFangButton);
+                RibbonButton showLiangFangButton = CreateButton("AI量房", "SHOWLIANGFANG", Resources.icon_ailhouse, new ShowLiangFangHandler(), RibbonItemSize.Large);
+                firstPanelSource.Items.Add(showLiangFangButton);
 
-                RibbonButton ShowPictureButton = CreateButton2("图册", "SHOWPICTURE", Resources.icon_album, new ShowPictureHandler(), RibbonItemSize.Large);
-                firstPanelSource.Items.Add(ShowPictureButton);
+                RibbonButton showPictureButton = CreateButton("图册", "SHOWPICTURE", Resources.icon_album, new ShowPictureHandler(), RibbonItemSize.Large);
+                firstPanelSource.Items.Add(showPictureButton);
 
                 // This button is created but never added to the panel, so it does not appear in
                 // the ribbon.
-                RibbonButton TestPasteButton = CreateButton2("测试粘贴", "TestPaste", Resources.icon_huxinghzhi, new TestPasteClipHandler(), RibbonItemSize.Large);
+                RibbonButton testPasteButton = CreateButton("测试粘贴", "TestPaste", Resources.icon_huxinghzhi, new TestPasteClipHandler(), RibbonItemSize.Large);
 
 
-                // 2. 创建RibbonPanel（关联Source）
+                // 创建RibbonPanel（关联Source）
                 RibbonPanel layoutPanel = new RibbonPanel { Source = firstPanelSource };
 
-                // 3. 添加面板到Tab
+                // 添加面板到Tab
                 customTab.Panels.Add(layoutPanel);
 
                 CommonFuns.Instance.ShowMessage("三维家插件Ribbon加载成功");
@@ -138,7 +138,7 @@ namespace WebView2AutoCADPlugin
             return 3.0 / 2.25;
         }
 
-        private RibbonButton CreateButton2(string text, string command, System.Drawing.Bitmap icon, ICommand handler, RibbonItemSize size = RibbonItemSize.Standard)
+        private RibbonButton CreateButton(string text, string command, System.Drawing.Bitmap icon, ICommand handler, RibbonItemSize size = RibbonItemSize.Standard)
         {
             RibbonButton button = new RibbonButton
             {
