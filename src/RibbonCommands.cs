@@ -376,7 +376,7 @@ namespace WebView2AutoCADPlugin
             }
         }
 
-        private async void ExecutePasteSequence2(Point3d insertionPoint, double scaleX, double scaleY, double angle)
+        private async void ExecutePasteCommand(Point3d insertionPoint, double scaleX, double scaleY, double angle)
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc.Editor;
