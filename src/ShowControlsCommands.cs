@@ -54,13 +54,13 @@ namespace WebView2AutoCADPlugin
             ribbonManager.InitAutoCADRibbonButtons();
 
             //加载户型分类数据
-            string currentDir = Assembly.GetExecutingAssembly().Location;
+            string assemblyPath = Assembly.GetExecutingAssembly().Location;
             // The XML path is built by string concatenation with a backslash, so it assumes the
             // assembly directory has no trailing separator.
-            Category.LoadFromXml(Path.GetDirectoryName(currentDir) + "\\data\\config\\BlockType.xml");
+            Category.LoadFromXml(Path.GetDirectoryName(assemblyPath) + "\\data\\config\\BlockType.xml");
 
             //初始化图块路径
-            string blockBaseDir = Path.Combine(Path.GetDirectoryName(currentDir), "data");
+            string blockBaseDir = Path.Combine(Path.GetDirectoryName(assemblyPath), "data");
             if (Directory.Exists(blockBaseDir))
             {
                 string[] blockDirs = Directory.GetDirectories(blockBaseDir);
