@@ -68,7 +68,7 @@ namespace WebView2AutoCADPlugin
             if (e.IsSuccess)
             {
                 Log("页面加载完成");
-                await System.Threading.Tasks.Task.Delay(1000);
+                await Task.Delay(1000);
                 // 等待页面加载完成后注入脚本
                 await InjectMessageBridge();
             }
@@ -227,7 +227,7 @@ namespace WebView2AutoCADPlugin
         /// <summary>
         /// 页面加载完成后注入消息桥接脚本
         /// </summary>
-        private async System.Threading.Tasks.Task InjectMessageBridge()
+        private async Task InjectMessageBridge()
         {
             string script = @"
                 // 网页发送消息到插件
@@ -258,7 +258,7 @@ namespace WebView2AutoCADPlugin
         /// <summary>
         /// 插件发送消息到网页
         /// </summary>
-        public async System.Threading.Tasks.Task SendToWeb(string message)
+        public async Task SendToWeb(string message)
         {
             if (webView2?.CoreWebView2 != null)
             {

@@ -68,7 +68,7 @@ namespace WebView2AutoCADPlugin
                 return;
             }
 
-            Autodesk.AutoCAD.ApplicationServices.Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            Document doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             Editor ed = doc.Editor;
 
@@ -111,7 +111,7 @@ namespace WebView2AutoCADPlugin
         [CommandMethod("SAVEBLOCK")]
         public void SaveBlock()
         {
-            Autodesk.AutoCAD.ApplicationServices.Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            Document doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             Editor ed = doc.Editor;
             Database db = doc.Database;
@@ -135,15 +135,11 @@ namespace WebView2AutoCADPlugin
                         // The prompted path below instead stops at the first non-block.
                         foreach (SelectedObject soImplied in impliedSS)
                         {
-                            Entity tempEnt = tr.GetObject(soImplied.ObjectId, OpenMode.ForRead) as Entity;
-                            if (tempEnt != null)
+                            BlockReference br = tr.GetObject(soImplied.ObjectId, OpenMode.ForRead) as BlockReference;
+                            if (br != null)
                             {
-                                BlockReference br = tempEnt as BlockReference;
-                                if (br != null)
-                                {
-                                    blockList.Add(br.ObjectId);
-                                    ed.WriteMessage("\n找到块: " + br.Name);
-                                }
+                                blockList.Add(br.ObjectId);
+                                ed.WriteMessage("\n找到块: " + br.Name);
                             }
                         }
                         // Only the ids outlive this transaction; each block is opened again below.
@@ -190,7 +186,7 @@ namespace WebView2AutoCADPlugin
                             if (selObj == null) continue;
                             // Any non-block in the set ends the whole command. No block is saved,
                             // even the ones already added to the list.
-                            BlockReference br = trs.GetObject(selObj.ObjectId, OpenMode.ForRead) as Entity as BlockReference;
+                            BlockReference br = trs.GetObject(selObj.ObjectId, OpenMode.ForRead) as BlockReference;
                             if (br != null)
                             {
                                 blockList.Add(br.ObjectId);

@@ -142,7 +142,7 @@ namespace WebView2AutoCADPlugin
                             // 单个图元，对于块参照使用其插入点作为参考原点
                             using (Transaction sourceTr = sourceDb.TransactionManager.StartOpenCloseTransaction())
                             {
-                                BlockReference blockRef = sourceTr.GetObject(entityIds[0], OpenMode.ForRead) as Entity as BlockReference;
+                                BlockReference blockRef = sourceTr.GetObject(entityIds[0], OpenMode.ForRead) as BlockReference;
                                 if (blockRef != null)
                                 {
                                     origin = blockRef.Position;

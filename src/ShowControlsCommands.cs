@@ -122,7 +122,7 @@ namespace WebView2AutoCADPlugin
 
             var layoutControl = new AILayoutControl()
             {
-                SendToAutoCAD = new Action<string>(message =>
+                SendToAutoCAD = message =>
                 {
                     // Messages from the layout page are JSON. Only the "exportCadDwg" event with
                     // data.success true and a non-empty data.data.base64 string leads to an
@@ -141,7 +141,7 @@ namespace WebView2AutoCADPlugin
                                 CommonFuns.Instance.InsertBase64Dwg(base64, true);
                         }
                     }
-                })
+                }
             };
             _layoutPalette.Add("户型加载", layoutControl);
 
@@ -196,10 +196,9 @@ namespace WebView2AutoCADPlugin
 
             _drawPalette.Add("户型绘制", drawControl);
 
-            var pictureUrl = PluginConfig.Instance.PictureUrl;
             // The album palette reuses MatSquareControl with a different URL and sets no
             // SendToAutoCAD handler.
-            var pictureControl = new MatSquareControl(pictureUrl);
+            var pictureControl = new MatSquareControl(PluginConfig.Instance.PictureUrl);
 
             _picturePalette = new PaletteSet("图册")
             {
